@@ -1,0 +1,15 @@
+using Newtonsoft.Json;
+
+namespace Obvirex.Clients.Photobooth.IosComms.Domain.Messages
+{
+    /// <summary>
+    /// Common base type; also returned for types that have no converter.
+    /// </summary>
+    public class BaseMessage
+    {
+        public BaseMessage()
+        {
+           
+        }
+    }
+}
