@@ -401,7 +401,8 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                             {
                                 LibiMobileDevice.Instance.iDevice.idevice_connection_receive(connection,
                                     transData,
-                                    (uint) transData.Length, ref bytesReceived);
+                                    (uint) Math.Min(transData.Length, ptHeader.PayloadSize - rawData.Length),
+                                    ref bytesReceived);
                                 rawData = rawData.Concat(transData.Take((int) bytesReceived)).ToArray();
                                 bytesRead += bytesReceived;
                             }
