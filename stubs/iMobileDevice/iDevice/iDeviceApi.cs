@@ -49,7 +49,7 @@ namespace iMobileDevice.iDevice
         {
             connection = null;
             IPAddress address;
-            if (!IPAddress.TryParse(device.Address, out address))
+            if (!IPAddress.TryParse(device.Target, out address))
             {
                 return iDeviceError.UnknownError;
             }
@@ -71,14 +71,14 @@ namespace iMobileDevice.iDevice
         public iDeviceError idevice_connection_send(iDeviceConnectionHandle connection, byte[] data, uint len,
             ref uint sentBytes)
         {
-            var socket = connection.Socket;
+            var socket = connection.Target;
             return Transfer(() => socket.Send(data, 0, (int) len, SocketFlags.None), ref sentBytes);
         }
 
         public iDeviceError idevice_connection_receive(iDeviceConnectionHandle connection, byte[] data, uint len,
             ref uint receivedBytes)
         {
-            var socket = connection.Socket;
+            var socket = connection.Target;
             return Transfer(() => socket.Receive(data, 0, (int) len, SocketFlags.None), ref receivedBytes);
         }
 

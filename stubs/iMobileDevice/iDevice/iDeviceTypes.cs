@@ -50,26 +50,26 @@ namespace iMobileDevice.iDevice
     }
 
     /// <summary>
-    /// A device found in the folder of plugged-in devices, with the loopback address its app
-    /// listens on.
+    /// What a native handle points to; a handle used after Dispose throws ObjectDisposedException,
+    /// as a closed native handle does.
     /// </summary>
-    public class iDeviceHandle : IDisposable
+    public abstract class NativeHandle<T> : IDisposable where T : class
     {
-        private string address;
+        private T target;
 
-        internal iDeviceHandle(string address)
+        internal NativeHandle(T target)
         {
-            this.address = address;
+            this.target = target;
         }
 
-        internal string Address
+        internal T Target
         {
             get
             {
-                var current = address;
+                var current = target;
                 if (current == null)
                 {
-                    throw new ObjectDisposedException(nameof(iDeviceHandle));
+                    throw new ObjectDisposedException(GetType().Name);
                 }
                 return current;
             }
@@ -77,42 +77,34 @@ namespace iMobileDevice.iDevice
 
         public void Dispose()
         {
-            address = null;
+            var disposable = Interlocked.Exchange(ref target, null) as IDisposable;
+            if (disposable != null)
+            {
+                disposable.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// A device found in the folder of plugged-in devices, with the loopback address its app
+    /// listens on.
+    /// </summary>
+    public class iDeviceHandle : NativeHandle<string>
+    {
+        internal iDeviceHandle(string address)
+            : base(address)
+        {
         }
     }
 
     /// <summary>
     /// An open connection to a device's app; disposing it closes the socket.
     /// </summary>
-    public class iDeviceConnectionHandle : IDisposable
+    public class iDeviceConnectionHandle : NativeHandle<Socket>
     {
-        private Socket socket;
-
         internal iDeviceConnectionHandle(Socket socket)
+            : base(socket)
         {
-            this.socket = socket;
-        }
-
-        internal Socket Socket
-        {
-            get
-            {
-                var current = socket;
-                if (current == null)
-                {
-                    throw new ObjectDisposedException(nameof(iDeviceConnectionHandle));
-                }
-                return current;
-            }
-        }
-
-        public void Dispose()
-        {
-            var current = Interlocked.Exchange(ref socket, null);
-            if (current != null)
-            {
-                current.Dispose();
-            }
         }
     }
 }
