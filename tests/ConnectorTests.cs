@@ -29,6 +29,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
 
         private readonly string folder;
         private readonly string udid;
+        private readonly string deviceFile;
         private readonly IPAddress address;
         private readonly PeerTalk peerTalk = new PeerTalk();
         private readonly Connector connector;
@@ -45,6 +46,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
             address = IPAddress.Parse("127.0.0." + n);
             udid = "phone-" + n;
             folder = Path.Combine(Path.GetTempPath(), "ioscomms-tests-" + Guid.NewGuid());
+            deviceFile = Path.Combine(folder, udid);
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("IMOBILEDEVICE_STUB_DEVICES", folder);
 
@@ -98,13 +100,13 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
         [Fact]
         public void ConnectsAPluggedInDeviceOnceItsAppListens()
         {
-            File.WriteAllText(Path.Combine(folder, udid), address.ToString());
+            File.WriteAllText(deviceFile, address.ToString());
             Assert.True(SpinWait.SpinUntil(() => connector.ConnectedDevices.Any(d => d.Udid == udid), Timeout));
             Device device;
             Assert.False(connected.TryTake(out device, 1200));
 
             ListenAndAccept();
-            Assert.True(connected.TryTake(out device, Timeout));
+            device = Take(connected);
             Assert.Equal(udid, device.Udid);
             Assert.True(device.Connected);
         }
@@ -193,9 +195,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
             phone.Stop();
             Thread.Sleep(1500);
             ListenAndAccept();
-            Device device;
-            Assert.True(connected.TryTake(out device, Timeout));
-            Assert.Equal(udid, device.Udid);
+            Assert.Equal(udid, Take(connected).Udid);
         }
 
         [Fact]
@@ -203,7 +203,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
         {
             var socket = PlugIn();
             var device = connector.ConnectedDevices.Single();
-            File.Delete(Path.Combine(folder, udid));
+            File.Delete(deviceFile);
             socket.Dispose();
 
             Assert.Equal(udid, Take(disconnected).Udid);
@@ -255,7 +255,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
 
         private Socket PlugIn()
         {
-            File.WriteAllText(Path.Combine(folder, udid), address.ToString());
+            File.WriteAllText(deviceFile, address.ToString());
             var socket = ListenAndAccept();
             Assert.Equal(udid, Take(connected).Udid);
             return socket;
