@@ -227,6 +227,16 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
             Send(socket, Frame(101, 4, "{\"Text\":\"late\"}"));
             ReceiveDataEventArgs late;
             Assert.False(received.TryTake(out late, 1000));
+
+            handlerThrows = false;
+            var again = Accept();
+            Assert.Equal(udid, Take(connected).Udid);
+            Send(again, Frame(101, 5, "{\"Text\":\"again\"}"));
+            Assert.Equal(5u, Take(received).Tag);
+
+            again.Send(Frame(101, 6, "{\"Text\":\"cut short\"}").Take(20).ToArray());
+            again.Shutdown(SocketShutdown.Send);
+            Assert.Equal(udid, Take(disconnected).Udid);
         }
 
         [Fact]
@@ -249,7 +259,9 @@ namespace Obvirex.Clients.Photobooth.IosComms.Tests
 
             Assert.Empty(connector.ConnectedDevices);
             Assert.True(IsClosed(socket));
+            File.WriteAllText(Path.Combine(folder, "phone-late"), address.ToString());
             Thread.Sleep(1500);
+            Assert.Empty(connector.ConnectedDevices);
             Assert.False(phone.Pending());
         }
 

@@ -187,6 +187,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                         (ushort) 0xDEAF,
                         out iPhoneConnection) != 0)
                     {
+                        devHandle.Dispose();
                         UnsafeDisconnect(device);
                         return false;
                     }
@@ -226,7 +227,9 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
 
         public void Dispose()
         {
-            foreach (var device in ConnectedDevices)
+            // Ends the add and remove events that Start subscribed to, so no device is added after.
+            LibiMobileDevice.Instance.iDevice.idevice_event_unsubscribe();
+            foreach (var device in ConnectedDevices.ToList())
             {
                 lock (device)
                 {
@@ -402,7 +405,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                                 LibiMobileDevice.Instance.iDevice.idevice_connection_receive(connection,
                                     transData,
                                     (uint) Math.Min(transData.Length, ptHeader.PayloadSize - rawData.Length),
-                                    ref bytesReceived);
+                                    ref bytesReceived).ThrowOnError();
                                 rawData = rawData.Concat(transData.Take((int) bytesReceived)).ToArray();
                                 bytesRead += bytesReceived;
                             }
@@ -429,7 +432,12 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                         }
                         catch (Exception)
                         {
-                            //device has disconnected or failed, report it as disconnected
+                            // The device has disconnected or failed: its connection is dropped, so
+                            // scanning connects it again, and it is reported as disconnected.
+                            lock (device)
+                            {
+                                UnsafeDisconnect(device);
+                            }
                             OnDeviceDisconnected(this, new DeviceEventArgs()
                             {
                                 Device = device
@@ -462,7 +470,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
         /// </summary>
         public void DisconnectAll()
         {
-            foreach (var device in ConnectedDevices)
+            foreach (var device in ConnectedDevices.ToList())
             {
                 lock (device)
                 {

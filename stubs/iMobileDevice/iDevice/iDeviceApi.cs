@@ -14,20 +14,39 @@ namespace iMobileDevice.iDevice
 {
     public class iDeviceApi
     {
+        private CancellationTokenSource watching;
+
         internal iDeviceApi()
         {
         }
 
         /// <summary>
         /// Watches the folder read at this call on a background thread and reports each device file
-        /// that appears (those already there first) and each one that goes, every 500 ms.
+        /// that appears (those already there first) and each one that goes, every 500 ms. As the
+        /// native library keeps one callback, a new subscription ends the one before it.
         /// </summary>
         public iDeviceError idevice_event_subscribe(iDeviceEventCallBack callback, IntPtr userData)
         {
             var folder = DevicesFolder();
-            var watcher = new Thread(() => WatchDevices(folder, callback, userData));
+            var stop = new CancellationTokenSource();
+            idevice_event_unsubscribe();
+            watching = stop;
+            var watcher = new Thread(() => WatchDevices(folder, callback, userData, stop.Token));
             watcher.IsBackground = true;
             watcher.Start();
+            return iDeviceError.Success;
+        }
+
+        /// <summary>
+        /// Ends the watching that the last subscription started; its callback is called no more.
+        /// </summary>
+        public iDeviceError idevice_event_unsubscribe()
+        {
+            var stop = Interlocked.Exchange(ref watching, null);
+            if (stop != null)
+            {
+                stop.Cancel();
+            }
             return iDeviceError.Success;
         }
 
@@ -109,10 +128,11 @@ namespace iMobileDevice.iDevice
                    ?? Path.Combine(Path.GetTempPath(), "imobiledevice-stub-devices");
         }
 
-        private static void WatchDevices(string folder, iDeviceEventCallBack callback, IntPtr userData)
+        private static void WatchDevices(string folder, iDeviceEventCallBack callback, IntPtr userData,
+            CancellationToken stop)
         {
             var reported = new HashSet<string>();
-            while (true)
+            while (!stop.IsCancellationRequested)
             {
                 var present = DeviceFiles(folder);
                 foreach (var udid in present.Except(reported).OrderBy(u => u).ToList())
@@ -126,7 +146,7 @@ namespace iMobileDevice.iDevice
                     reported.Remove(udid);
                     Report(callback, iDeviceEventType.IDEVICE_DEVICE_REMOVE, udid, userData);
                 }
-                Thread.Sleep(500);
+                stop.WaitHandle.WaitOne(500);
             }
         }
 
