@@ -27,9 +27,9 @@ namespace iMobileDevice.iDevice
         /// </summary>
         public iDeviceError idevice_event_subscribe(iDeviceEventCallBack callback, IntPtr userData)
         {
+            idevice_event_unsubscribe();
             var folder = DevicesFolder();
             var stop = new CancellationTokenSource();
-            idevice_event_unsubscribe();
             watching = stop;
             var watcher = new Thread(() => WatchDevices(folder, callback, userData, stop.Token));
             watcher.IsBackground = true;
