@@ -198,7 +198,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
 
                 // Runs outside the lock so event handlers cannot block other threads waiting on
                 // this device.
-                StartRecevingDataFromDevice(device);
+                StartReceivingDataFromDevice(device);
                 OnDeviceConnected(this, new DeviceEventArgs()
                 {
                     Device = device
@@ -289,15 +289,15 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
 
         private uint WriteDataToDevice(Device device, string data, uint messageType, uint tag)
         {
-            bool isIncorrectDevice;
+            bool isDisconnected;
             iDeviceConnectionHandle connection = null;
             lock (device)
             {
                 connection = device.Connection;
-                isIncorrectDevice = device.Connected == false || connection == null;
+                isDisconnected = device.Connected == false || connection == null;
             }
 
-            if (isIncorrectDevice)
+            if (isDisconnected)
             {
                 return 0;
             }
@@ -320,24 +320,24 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
             // For PrintSuccess only the header is sent and the JSON body is left out.
             if (message.Header.Type == (uint)MessageTypes.PrintSuccess)
             {
-                var handshakeData = peerTalk.CreatePTRequest(message.Header);
-                uint dummy1 = 0;
-                LibiMobileDevice.Instance.iDevice.idevice_connection_send(connection, handshakeData,
-                    (uint) handshakeData.Length, ref dummy1);
-                return dummy1;
+                var headerData = peerTalk.CreatePTRequest(message.Header);
+                uint headerBytesSent = 0;
+                LibiMobileDevice.Instance.iDevice.idevice_connection_send(connection, headerData,
+                    (uint) headerData.Length, ref headerBytesSent);
+                return headerBytesSent;
             }
             var messageData = peerTalk.CreatePTRequest(message);
 
-            uint dummy = 0;
+            uint bytesSent = 0;
             LibiMobileDevice.Instance.iDevice.idevice_connection_send(connection, messageData,
-                (uint) messageData.Length, ref dummy);
-            return dummy;
+                (uint) messageData.Length, ref bytesSent);
+            return bytesSent;
         }
 
         /// <summary>
         /// At most one reading task per device; a second call while one exists does nothing.
         /// </summary>
-        private void StartRecevingDataFromDevice(Device device)
+        private void StartReceivingDataFromDevice(Device device)
         {
             lock (device)
             {
@@ -358,7 +358,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                     var shouldContinueReadingData = true;
                     while (shouldContinueReadingData)
                     {
-                        bool isIncorrectDevice;
+                        bool isDisconnected;
                         iDeviceConnectionHandle connection = null;
                         lock (device)
                         {
@@ -370,10 +370,10 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                             }
 
                             connection = device.Connection;
-                            isIncorrectDevice = device.Connected == false || connection == null;
+                            isDisconnected = device.Connected == false || connection == null;
                         }
 
-                        if (isIncorrectDevice)
+                        if (isDisconnected)
                         {
                             Thread.Sleep(500);
                             continue;
@@ -384,29 +384,29 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                             uint bytesReceived = 0;
                             // Each message starts with a 16-byte header read on its own, before
                             // the payload.
-                            var bytesArray = new byte[16];
-                            LibiMobileDevice.Instance.iDevice.idevice_connection_receive(connection, bytesArray,
-                                (uint) bytesArray.Length, ref bytesReceived);
+                            var headerBuffer = new byte[16];
+                            LibiMobileDevice.Instance.iDevice.idevice_connection_receive(connection, headerBuffer,
+                                (uint) headerBuffer.Length, ref bytesReceived);
                             if (bytesReceived <= 0)
                             {
                                 continue;
                             }
-                            var ptHeader = peerTalk.CreateHeaderFromData(bytesArray);
+                            var ptHeader = peerTalk.CreateHeaderFromData(headerBuffer);
 
                             var rawData = new byte[0];
                             // The payload arrives in chunks of up to 100000 bytes and is appended
                             // until PayloadSize is reached; for example a 250000-byte payload
                             // takes at least three receives.
-                            var transData = new byte[100000];
+                            var chunk = new byte[100000];
 
                             var bytesRead = 0U;
                             while (rawData.Length < ptHeader.PayloadSize)
                             {
                                 LibiMobileDevice.Instance.iDevice.idevice_connection_receive(connection,
-                                    transData,
-                                    (uint) Math.Min(transData.Length, ptHeader.PayloadSize - rawData.Length),
+                                    chunk,
+                                    (uint) Math.Min(chunk.Length, ptHeader.PayloadSize - rawData.Length),
                                     ref bytesReceived).ThrowOnError();
-                                rawData = rawData.Concat(transData.Take((int) bytesReceived)).ToArray();
+                                rawData = rawData.Concat(chunk.Take((int) bytesReceived)).ToArray();
                                 bytesRead += bytesReceived;
                             }
 
