@@ -51,8 +51,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
 
         private void deviceEvent(ref iDeviceEvent devEvent, IntPtr data)
         {
-            var eventType = devEvent.@event;
-            switch (eventType)
+            switch (devEvent.@event)
             {
                 case iDeviceEventType.IDEVICE_DEVICE_ADD:
                     try
@@ -60,8 +59,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                         var udid = devEvent.udidString;
                         // A device that is already in the list is not added again, so repeated add
                         // events for one UDID start only one scanning task.
-                        var deviceNeedsToBeInstantiated = !ConnectedDevices.Any(a => a.Udid.Equals(udid));
-                        if (!deviceNeedsToBeInstantiated)
+                        if (ConnectedDevices.Any(a => a.Udid.Equals(udid)))
                         {
                             break;
                         }
@@ -72,7 +70,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                         {
                             connectingDevice.ScanningTask = new TaskWrapper((cancelToken) =>
                             {
-                                var task = Task.Run(() =>
+                                return Task.Run(() =>
                                 {
                                     // Polls every 500 ms until GetDeviceInfoAndCallBack returns
                                     // true, which happens only on cancellation or a NoDevice
@@ -81,9 +79,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                                     {
                                         Thread.Sleep(500);
                                     }
-                                    return;
                                 }, cancelToken);
-                                return task;
                             });
                         }
 
@@ -168,11 +164,10 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
 
                     if (device.Connected)
                     {
-                        var b = WriteObjectToDevice(device, new TextMessage() {Text = "Ping"},
-                            (uint) MessageTypes.TextMessage, 0);
                         // Zero bytes sent means the ping failed, so the connection is dropped and
                         // the next pass reconnects.
-                        if (b == 0)
+                        if (WriteObjectToDevice(device, new TextMessage() {Text = "Ping"},
+                            (uint) MessageTypes.TextMessage, 0) == 0)
                         {
                             UnsafeDisconnect(device);
                         }
@@ -184,7 +179,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                     iDeviceConnectionHandle iPhoneConnection;
                     // The port number must match the one the app on the device listens on.
                     if (LibiMobileDevice.Instance.iDevice.idevice_connect(devHandle,
-                        (ushort) 0xDEAF,
+                        0xDEAF,
                         out iPhoneConnection) != 0)
                     {
                         devHandle.Dispose();
@@ -220,7 +215,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
         public void Start()
         {
             // Add events begin only after this call; the constructor alone reports nothing.
-            LibiMobileDevice.Instance.iDevice.idevice_event_subscribe(callback, (IntPtr) 0);
+            LibiMobileDevice.Instance.iDevice.idevice_event_subscribe(callback, IntPtr.Zero);
         }
 
         #region DisposingLogic
@@ -353,7 +348,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
         {
             return new TaskWrapper((cancelToken) => {
 
-                var task = Task.Run(() =>
+                return Task.Run(() =>
                 {
                     var shouldContinueReadingData = true;
                     while (shouldContinueReadingData)
@@ -399,7 +394,6 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                             // takes at least three receives.
                             var chunk = new byte[100000];
 
-                            var bytesRead = 0U;
                             while (rawData.Length < ptHeader.PayloadSize)
                             {
                                 LibiMobileDevice.Instance.iDevice.idevice_connection_receive(connection,
@@ -407,14 +401,13 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                                     (uint) Math.Min(chunk.Length, ptHeader.PayloadSize - rawData.Length),
                                     ref bytesReceived).ThrowOnError();
                                 rawData = rawData.Concat(chunk.Take((int) bytesReceived)).ToArray();
-                                bytesRead += bytesReceived;
                             }
 
                             // Handshakes are answered with PrinterName and echo the request's tag;
                             // they are not passed to HandleReceivedData.
                             if (ptHeader.Type == (uint) MessageTypes.HandShake)
                             {
-                                this.WriteObjectToDevice(device,
+                                WriteObjectToDevice(device,
                                     new HandShakeMessage()
                                     {
                                         ServerName = PrinterName
@@ -447,7 +440,6 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
                         }
                     }
                 }, cancelToken);
-                return task;
             });
         }
 
