@@ -18,8 +18,8 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain
 
         public BaseMessage Convert(string data, uint type)
         {
-            var convert = converters.FirstOrDefault(f => f.Type == type);
-            return convert == null ? new BaseMessage() : convert.Convert(data);
+            var converter = converters.FirstOrDefault(f => f.Type == type);
+            return converter == null ? new BaseMessage() : converter.Convert(data);
         }
     }
 }
