@@ -68,7 +68,7 @@ namespace Obvirex.Clients.Photobooth.IosComms.USB
             var headerBuffer = payloadSize.Concat(tag).Concat(type).Concat(version).ToArray();
             Array.Reverse(headerBuffer);
 
-            return headerBuffer.ToArray();
+            return headerBuffer;
         }
 
         public byte[] CreatePTRequest(PTProtocol protocol)

@@ -1,5 +1,3 @@
-using Newtonsoft.Json;
-
 namespace Obvirex.Clients.Photobooth.IosComms.Domain.Messages
 {
     /// <summary>
@@ -7,9 +5,5 @@ namespace Obvirex.Clients.Photobooth.IosComms.Domain.Messages
     /// </summary>
     public class BaseMessage
     {
-        public BaseMessage()
-        {
-           
-        }
     }
 }
